@@ -1,0 +1,5 @@
+using System.Security.Cryptography;
+
+public static class Functions
+{
+}
