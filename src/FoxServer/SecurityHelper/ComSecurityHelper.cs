@@ -92,7 +92,7 @@ namespace SecurityHelper
         /// <param name="dnsName">DNS name for the certificate</param>
         /// <param name="password">Password to protect the certificate</param>
         /// <param name="path">File path to save the certificate</param>
-        public static void CreateCertificate(string dnsName, string password, string path)
+        public void CreateCertificate(string dnsName, string password, string path)
         {
             Cryptography.CreateCertificate(dnsName, password, path);
         }

@@ -177,7 +177,7 @@ namespace SecurityHelper
                 }
 
                 // Export certificate with password
-                string thumbprint = output.Trim();
+                string thumbprint = ExtractThumbprint(output);
 
                 // Check if we got a valid thumbprint
                 if (string.IsNullOrEmpty(thumbprint))

@@ -20,6 +20,16 @@ namespace SecurityHelper
         public string OsInfo { get; set; }
         public IpGeoLocation Location { get; set; }
 
+        /// <summary>
+        /// Address of the service that answers the public IP address
+        /// </summary>
+        public string IpServiceUrl { get; set; } = "https://api.ipify.org";
+
+        /// <summary>
+        /// Address of the location service; the IP address is appended to it
+        /// </summary>
+        public string LocationServiceUrl { get; set; } = "http://ip-api.com/json/";
+
         public void GatherInfo()
         {
             ComputerName = Environment.MachineName;
@@ -31,8 +41,8 @@ namespace SecurityHelper
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 using (var wc = new WebClient())
                 {
-                    IpAddress = wc.DownloadString("https://api.ipify.org");
-                    string ipLocationJson = wc.DownloadString($"http://ip-api.com/json/{IpAddress}");
+                    IpAddress = wc.DownloadString(IpServiceUrl);
+                    string ipLocationJson = wc.DownloadString($"{LocationServiceUrl}{IpAddress}");
                     Location = JsonConvert.DeserializeObject<IpGeoLocation>(ipLocationJson);
                 }
             }
