@@ -109,7 +109,7 @@ namespace SecurityHelper.Tests
         [Fact]
         public void CreateCertificate_EmptyDnsName_Throws()
         {
-            var error = Assert.Throws<Exception>(() => helper.CreateCertificate("", "s3cret", Path.GetTempFileName()));
+            var error = Assert.Throws<Exception>(() => helper.CreateCertificate("", "s3cret", Path.Combine(Path.GetTempPath(), "none.pfx")));
 
             Assert.StartsWith("Error exporting certificate", error.Message);
         }

@@ -21,11 +21,7 @@ namespace SecurityHelper.Tests
             try
             {
                 WaitForListener(port);
-                var info = new DeviceInfo
-                {
-                    IpServiceUrl = $"http://127.0.0.1:{port}/",
-                    LocationServiceUrl = $"http://127.0.0.1:{port}/json/"
-                };
+                DeviceInfo info = DeviceInfoWithServicesAt(port);
 
                 info.GatherInfo();
 
@@ -46,16 +42,21 @@ namespace SecurityHelper.Tests
         public void GatherInfo_ServicesUnreachable_GivesUnknown()
         {
             int port = FreePort();
-            var info = new DeviceInfo
-            {
-                IpServiceUrl = $"http://127.0.0.1:{port}/",
-                LocationServiceUrl = $"http://127.0.0.1:{port}/json/"
-            };
+            DeviceInfo info = DeviceInfoWithServicesAt(port);
 
             info.GatherInfo();
 
             Assert.Equal("Unknown", info.IpAddress);
             Assert.Equal("Unknown", info.Location.Country);
+        }
+
+        private static DeviceInfo DeviceInfoWithServicesAt(int port)
+        {
+            return new DeviceInfo
+            {
+                IpServiceUrl = $"http://127.0.0.1:{port}/",
+                LocationServiceUrl = $"http://127.0.0.1:{port}/json/"
+            };
         }
 
         private static int FreePort()
