@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -24,6 +25,33 @@ namespace SecurityHelper.Tests
             Assert.NotEqual(first, second);
             Assert.Equal(text, helper.Decrypt(first));
             Assert.Equal(text, helper.Decrypt(second));
+        }
+
+        [Fact]
+        public void Encrypt_UsesTheKeyFromTheEnvironment_NotTheSampleKey()
+        {
+            Environment.SetEnvironmentVariable("SECURITYHELPER_KEY", "abcdefghijklmnopqrstuvwxyz012345");
+            string encrypted;
+            try
+            {
+                encrypted = helper.Encrypt("some text");
+                Assert.Equal("some text", helper.Decrypt(encrypted));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SECURITYHELPER_KEY", null);
+            }
+
+            string withSampleKey;
+            try
+            {
+                withSampleKey = helper.Decrypt(encrypted);
+            }
+            catch (CryptographicException)
+            {
+                withSampleKey = null;
+            }
+            Assert.NotEqual("some text", withSampleKey);
         }
 
         [Fact]

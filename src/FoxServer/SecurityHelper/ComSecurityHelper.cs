@@ -16,7 +16,7 @@ namespace SecurityHelper
     public class ComSecurityHelper
     {
         /// <summary>
-        /// Encrypts text using AES encryption with the predefined key
+        /// Encrypts text using AES encryption with the configured key
         /// </summary>
         /// <param name="text">Plain text to encrypt</param>
         /// <returns>Base64 encoded encrypted text</returns>

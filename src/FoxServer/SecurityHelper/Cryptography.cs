@@ -15,8 +15,9 @@ namespace SecurityHelper
     /// </summary>
     public static class Cryptography
     {
-        // Sample encryption key - should be changed for production use
-        private static string KEY = "01234567890123456789012345678901";
+        // Encryption key from the SECURITYHELPER_KEY environment variable (32 characters);
+        // the sample key stands in while it is unset - set it for production use
+        private static string KEY => Environment.GetEnvironmentVariable("SECURITYHELPER_KEY") ?? "01234567890123456789012345678901";
 
         /// <summary>
         /// Encrypts a text string using AES 256 encryption
