@@ -48,8 +48,7 @@ namespace SecurityHelper
                         encryptedBytes.CopyTo(result, aes.IV.Length);
 
                         // Convert to Base64
-                        string encrypted = Convert.ToBase64String(result);
-                        return encrypted;
+                        return Convert.ToBase64String(result);
                     }
                 }
             }
@@ -132,7 +131,7 @@ namespace SecurityHelper
                 int simpleChecksum = text.Length * 31;
                 for (int i = 0; i <= Math.Min(text.Length - 1, 10); i++)
                 {
-                    simpleChecksum += (int)text[i] * (i + 1);
+                    simpleChecksum += text[i] * (i + 1);
                 }
                 return Math.Abs(simpleChecksum).ToString();
             }
@@ -244,7 +243,7 @@ namespace SecurityHelper
 
                 Process process = new Process { StartInfo = psi };
                 process.Start();
-                string output = process.StandardOutput.ReadToEnd();
+                process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
 
                 return process.ExitCode == 0;
