@@ -94,7 +94,7 @@ namespace SecurityHelper
             }
 
             // Compute MD5 
-            using (var md5 = System.Security.Cryptography.MD5.Create())
+            using (var md5 = MD5.Create())
             {
                 var hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(idBuilder.ToString()));
                 return BitConverter.ToString(hashBytes).Replace("-", "").ToLower();  // 32 characters
