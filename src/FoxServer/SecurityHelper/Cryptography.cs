@@ -77,11 +77,11 @@ namespace SecurityHelper
                     aes.Mode = CipherMode.CBC;
 
                     // Extract IV from the encrypted data
-                    byte[] iv = new byte[16];
-                    byte[] encryptedBytes = new byte[encryptedData.Length - 16];
+                    byte[] iv = new byte[aes.IV.Length];
+                    byte[] encryptedBytes = new byte[encryptedData.Length - iv.Length];
 
-                    Array.Copy(encryptedData, 0, iv, 0, 16);
-                    Array.Copy(encryptedData, 16, encryptedBytes, 0, encryptedData.Length - 16);
+                    Array.Copy(encryptedData, 0, iv, 0, iv.Length);
+                    Array.Copy(encryptedData, iv.Length, encryptedBytes, 0, encryptedBytes.Length);
 
                     aes.IV = iv;
 
