@@ -35,7 +35,7 @@ namespace SecurityHelper
             ComputerName = Environment.MachineName;
             OsInfo = Environment.OSVersion.ToString();
 
-            // 1) Get public IP (force TLS 1.2)
+            // Get public IP (force TLS 1.2)
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -55,7 +55,7 @@ namespace SecurityHelper
                 };
             }
 
-            // 2) Generate Unique Device ID
+            // Generate Unique Device ID
             DeviceId = GetUniqueDeviceId();
         }
 
@@ -64,21 +64,21 @@ namespace SecurityHelper
             var idBuilder = new StringBuilder();
             try
             {
-                // 1) CPU
+                // CPU
                 var searcher = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor");
                 foreach (ManagementObject obj in searcher.Get())
                 {
                     idBuilder.Append(obj["ProcessorId"]?.ToString() ?? "");
                 }
 
-                // 2) Disk
+                // Disk
                 searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_DiskDrive");
                 foreach (ManagementObject obj in searcher.Get())
                 {
                     idBuilder.Append(obj["SerialNumber"]?.ToString() ?? "");
                 }
 
-                // 3) Motherboard
+                // Motherboard
                 searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard");
                 foreach (ManagementObject obj in searcher.Get())
                 {
